@@ -55,6 +55,9 @@ namespace ResultView
 			comboBox1.Location = new Point(toolBarButtonFindNext.Rectangle.X + toolBarButtonFindNext.Rectangle.Width + 50, 
 				toolBarButtonFindNext.Rectangle.Y + mid - midCombo);
 
+			// Colours set before the text box has a window handle are lost (seen on Mono), so the
+			// handle is created before the log is loaded.
+			IntPtr hRichTextBox = richTextBox1.Handle;
 			if (strLogFile != null)
 				LoadLogFile();
 

@@ -80,6 +80,9 @@ namespace testshell
 
 			checkedIndex = 0;
 			testStatus = TestStatus.Stopped;
+			// Exited is marshalled through this form, which needs a handle for that, and runall
+			// starts the first test from here, so the handle is created first.
+			CreateHandle();
 			if (options.bRunall) RunAllTests(testInfoCollection);
 			if (options.bSingleSelect) DisableGroupSelectionBoxes(testInfoCollection);
 		}
@@ -323,10 +326,8 @@ namespace testshell
 				}
 				else if (testInfoCollection[iGroupCheckedIndex].TestType == "Test")
 				{
-					CheckState curState = checkedListBox1.GetItemCheckState(iGroupCheckedIndex);
-					// The item's state is toggled by hand here, and then every other fully checked
-					// item is cleared.
-					checkedListBox1.SetItemChecked(iGroupCheckedIndex, curState.Equals(CheckState.Unchecked));
+					// The click has already toggled the item (CheckOnClick), so every other fully
+					// checked item is cleared.
 					for (int i = 0; i < checkedListBox1.CheckedIndices.Count; i++)
 					{
 						int idx = checkedListBox1.CheckedIndices[i];
@@ -448,15 +449,16 @@ namespace testshell
 				else if (testInfoCollection[index].WorkDir != null)
 					cmd.StartInfo.WorkingDirectory = testInfoCollection[index].WorkDir;
 
+				cmd.Exited += new System.EventHandler(exitEvent);
+				cmd.EnableRaisingEvents = true;
+				// Exited is marshalled to the UI thread through this form, so the exit handlers
+				// can update the controls directly. The process is started only after this: on
+				// Mono, a handler added once the process has exited runs at once on another thread.
+				cmd.SynchronizingObject = this;
 				cmd.Start();
 				listView1.Items[index].ImageIndex = 2;
 				listView1.Items[index].Text = "In Progress... " + strCommand + " " + strArgs;
 				testStatus = TestStatus.Running;
-				cmd.Exited += new System.EventHandler(exitEvent);
-				cmd.EnableRaisingEvents = true;
-				// Exited is marshalled to the UI thread through this form, so the exit handlers
-				// can update the controls directly.
-				cmd.SynchronizingObject = this;
 			}
 			catch(Exception e)
 			{
@@ -546,7 +548,7 @@ namespace testshell
 					// of the file, or more than maxSearchBytes have been read in total. Example:
 					// with Unicode, CharBytes is 2, the window is 120 bytes, and a
 					// maxShell98CharCount of 100 stops the search after 2000 bytes.
-					while ((bytesRead = bytesRead + fs.Read(bytes, 0, bytes.Length-1)) > 0)
+					while ((bytesRead = bytesRead + fs.Read(bytes, 0, bytes.Length)) > 0)
 					{
 						strText = encoding.GetString(bytes);
 						if ((idxPass = strText.IndexOf("Pass ="))  >= 0)
@@ -575,8 +577,6 @@ namespace testshell
 							break;
 					}
 					fs.Close();
-					if (idxFail > 0)
-						bAllTestsPassed = false;
 				}
 			}
 			catch(Exception e)
@@ -584,8 +584,12 @@ namespace testshell
 				if (options.bShowExceptions)
 					MessageBox.Show("There was an error reading file " + testInfoCollection[index].LogFile + "\nException: " + e.ToString(),"TestShell",MessageBoxButtons.OK, MessageBoxIcon.Information);
 
-				listView1.Items[index].ImageIndex = 3;
-				listView1.Items[index].Text = "Error reading file: " + testInfoCollection[index].LogFile;
+				// At startup the row is not added yet, so only the result shows the error there.
+				if (index < listView1.Items.Count)
+				{
+					listView1.Items[index].ImageIndex = 3;
+					listView1.Items[index].Text = "Error reading file: " + testInfoCollection[index].LogFile;
+				}
 				bAllTestsPassed = false;
 			}
 			return retValue; 
@@ -619,7 +623,7 @@ namespace testshell
 					fs.Seek(seekOffset,System.IO.SeekOrigin.End);
 					int maxSearchBytes = options.maxShell98CharCount * CharBytes * 10;
 				
-					while ((bytesRead = bytesRead + fs.Read(bytes, 0, bytes.Length-1)) > 0)
+					while ((bytesRead = bytesRead + fs.Read(bytes, 0, bytes.Length)) > 0)
 					{
 						strText = encoding.GetString(bytes);
 						if ((idxPass = strText.IndexOf("Passed:"))  >= 0)
@@ -647,8 +651,6 @@ namespace testshell
 							break;
 					}
 					fs.Close();
-					if (idxFail > 0)
-						bAllTestsPassed = false;
 				}
 			}
 			catch(Exception e)
@@ -656,8 +658,12 @@ namespace testshell
 				if (options.bShowExceptions)
 					MessageBox.Show("There was an error reading file " + testInfoCollection[index].LogFile + "\nException: " + e.ToString(),"TestShell",MessageBoxButtons.OK, MessageBoxIcon.Information);
 
-				listView1.Items[index].ImageIndex = 3;
-				listView1.Items[index].Text = "Error reading file: " + testInfoCollection[index].LogFile;
+				// At startup the row is not added yet, so only the result shows the error there.
+				if (index < listView1.Items.Count)
+				{
+					listView1.Items[index].ImageIndex = 3;
+					listView1.Items[index].Text = "Error reading file: " + testInfoCollection[index].LogFile;
+				}
 				bAllTestsPassed = false;
 			}
 			return retValue; 
@@ -718,6 +724,8 @@ namespace testshell
 			{
 				listView1.Items[checkedListBox1.CheckedIndices[checkedIndex]].Text = strMsg;
 				listView1.Items[checkedListBox1.CheckedIndices[checkedIndex]].ImageIndex = bTestPass?1:3;
+				if (!bTestPass)
+					bAllTestsPassed = false;
 			}
 			else
 			{

@@ -1,0 +1,11 @@
+using System;
+
+namespace testshell
+{
+	public enum TestStatus
+	{
+		Stopped,
+		Running,
+		Complete
+	}
+}
