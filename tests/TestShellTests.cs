@@ -236,15 +236,14 @@ public class TestShellTests
 	[Fact]
 	public void DoubleClickOpensTheLogInResultViewOrNotepad()
 	{
-		var form = Start(Config("maxResultsViewKB=\"1\"", Test("small", "", "small.log", "plain") + Test("large", "", "large.log", "plain")));
+		Folder(Config("maxResultsViewKB=\"1\"", Test("small", "", "small.log", "plain") + Test("large", "", "large.log", "plain")));
 		File.WriteAllText("small.log", "x");
 		File.WriteAllText("large.log", new string('x', 2048));
 		foreach (var viewer in new[] { "ResultView.exe", "notepad.exe" })
 			File.WriteAllText(viewer, "#!/bin/sh\necho \"$@\" > " + viewer + ".args\n");
 		System.Diagnostics.Process.Start("chmod", "+x ResultView.exe notepad.exe").WaitForExit();
 		Environment.SetEnvironmentVariable("PATH", Directory.GetCurrentDirectory() + ":" + Environment.GetEnvironmentVariable("PATH"));
-		form.Close();
-		form = Open();
+		var form = Open();
 		for (int i = 1; i <= 2; i++)
 		{
 			Row(form, i).Selected = true;
