@@ -43,6 +43,8 @@ public class ResultViewTests
 		Assert.Equal(Color.Green, ColourOf(form, "step 3 PASS"));
 		Assert.Equal(Color.Red, ColourOf(form, "step 4 FAIL"));
 		Assert.Equal(Color.Black, ColourOf(form, "step 1 Pass"));
+		// The log is closed once it is shown.
+		new FileStream("run.log", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
 		Assert.Contains("'FAIL'", Gui.Get<ToolBarButton>(form, "toolBarButtonNextFail").ToolTipText);
 		Assert.Contains("'PASS'", Gui.Get<ToolBarButton>(form, "toolBarButtonPrevPass").ToolTipText);
 		var findNext = Gui.Get<ToolBarButton>(form, "toolBarButtonFindNext").Rectangle;
@@ -79,6 +81,8 @@ public class ResultViewTests
 		var dialog = Gui.Get<OpenFileDialog>(form, "openFileDialog1");
 		Assert.Equal(Directory.GetCurrentDirectory(), dialog.InitialDirectory);
 		dialog.FileName = Path.GetFullPath("run.log");
+		Gui.Call(form, "openFileDialog1_FileOk", dialog, new CancelEventArgs());
+		// Opening a log again replaces the text.
 		Gui.Call(form, "openFileDialog1_FileOk", dialog, new CancelEventArgs());
 		Assert.Equal(Log, Text(form).Text);
 		Assert.Equal(Color.Green, ColourOf(form, "step 1 Pass"));
@@ -128,6 +132,8 @@ public class ResultViewTests
 		var form = Open("run.log");
 		var rtb = Text(form);
 		var combo = Gui.Get<ComboBox>(form, "comboBox1");
+		// Nothing typed yet: nothing to find.
+		Click(form, "toolBarButtonFindNext");
 		combo.Text = "step";
 		Gui.Call(form, "comboBox1_KeyUp", combo, new KeyEventArgs(Keys.Enter));
 		Assert.Equal(Log.IndexOf("step"), rtb.SelectionStart);

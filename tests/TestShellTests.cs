@@ -8,7 +8,7 @@ using Xunit;
 
 public class TestShellTests
 {
-	const string Shell98Log = "a shell98 log of at least sixty characters\r\nPass = 3\r\nFail = 1\r\n";
+	const string Shell98Log = "a shell98 log\r\nPass = 3\r\nFail = 1\r\n";
 
 	// A test element whose command is sh -c script.
 	static string Test(string name, string script, string log, string logType, string more = "")
@@ -19,7 +19,7 @@ public class TestShellTests
 
 	static string Shell98(int pass, int fail)
 	{
-		return "printf 'a shell98 log of at least sixty characters\\r\\nPass = " + pass + "\\r\\nFail = " + fail + "\\r\\n'";
+		return "printf 'Pass = " + pass + "\\r\\nFail = " + fail + "\\r\\n'";
 	}
 
 	static string Config(string options, string tests)
@@ -97,13 +97,19 @@ public class TestShellTests
 	public void CheckingAGroupChecksEverythingUnderIt()
 	{
 		var form = Start("<testshell><group name=\"G\">" + Test("t1", "", "t1.log", "plain") + "<group name=\"N\">" +
-			Test("t2", "", "t2.log", "plain") + "</group></group><group name=\"H\">" + Test("t3", "", "t3.log", "plain") + "</group></testshell>");
+			Test("t2", "", "t2.log", "plain") + "</group></group><group name=\"H\">" + Test("t3", "", "t3.log", "plain") + "</group>" +
+			"<group name=\"E\"></group></testshell>");
 		ClickItem(form, 0);
 		Assert.Equal(new[] { 0, 1, 2, 3 }, List(form).CheckedIndices.Cast<int>());
 		Assert.True(Button(form, "button1").Enabled);
 		ClickItem(form, 0);
 		Assert.Empty(List(form).CheckedIndices);
 		Assert.False(Button(form, "button1").Enabled);
+		// A group with no tests gives Start nothing to run.
+		ClickItem(form, 6);
+		Button(form, "button1").PerformClick();
+		Assert.False(Button(form, "button2").Enabled);
+		Assert.True(Button(form, "button1").Enabled);
 		form.Close();
 	}
 
@@ -115,30 +121,38 @@ public class TestShellTests
 		var form = Start(Config("", Test("staged", "echo $PWD >> ../staged.log", "staged.log", "plain", steps) +
 			Test("unknown", "echo x > unknown.log", "unknown.log", "text") +
 			Test("unchecked", "echo x > unchecked.log", "unchecked.log", "plain") +
-			"<test name=\"no command\"><command>no-such-command</command><logfile>none.log</logfile><logtype>plain</logtype></test>"));
+			"<test name=\"no command\"><command>no-such-command</command><logfile>none.log</logfile><logtype>plain</logtype></test>" +
+			Test("after", "echo x > after.log", "after.log", "plain")));
 		Directory.CreateDirectory("w");
 		ClickItem(form, 0);
 		ClickItem(form, 3);
 		Button(form, "button1").PerformClick();
 		Assert.StartsWith("In Progress... sh -c", Row(form, 1).Text);
-		Assert.True(Gui.Pump(() => Row(form, 4).Text != " "));
+		Assert.True(Gui.Pump(() => Complete(form)));
 		Assert.Equal(new[] { "pre", Path.GetFullPath("w"), "post" }, File.ReadAllLines("staged.log"));
 		Assert.Equal("staged.log", Row(form, 1).Text);
 		Assert.Equal("Invalid Results File: unknown.log", Row(form, 2).Text);
 		Assert.Equal(3, Row(form, 2).ImageIndex);
 		Assert.Equal(" ", Row(form, 3).Text);
 		Assert.Equal("Cannot run process: no-such-command", Row(form, 4).Text);
+		// The run goes on past a command that cannot start.
+		Assert.Equal("after.log", Row(form, 5).Text);
+		Assert.False(Button(form, "button2").Enabled);
 		form.Close();
 	}
 
+	// Help opened during the run leaves Stop to the test.
 	[Fact]
 	public void StopEndsTheRunningTest()
 	{
-		var form = Start(Config("", Test("slow", "sleep 30", "slow.log", "plain") + Test("next", "echo x > next.log", "next.log", "plain")));
+		var form = Start(Config("helpDocName=\"help.sh\"", Test("slow", "sleep 1", "slow.log", "plain") + Test("next", "echo x > next.log", "next.log", "plain")));
+		File.WriteAllText("help.sh", "#!/bin/sh\nsleep 3\n");
+		System.Diagnostics.Process.Start("chmod", "+x help.sh").WaitForExit();
 		ClickItem(form, 0);
 		Button(form, "button1").PerformClick();
+		Button(form, "button4").PerformClick();
 		Button(form, "button2").PerformClick();
-		Assert.False(Gui.Pump(() => File.Exists("next.log"), 1500));
+		Assert.False(Gui.Pump(() => File.Exists("next.log"), 2500));
 		Assert.Equal("Terminated by user.", Row(form, 1).Text);
 		Assert.True(Button(form, "button1").Enabled);
 		form.Close();
@@ -164,8 +178,7 @@ public class TestShellTests
 	[InlineData("shell98", 1, "closeOnFail=\"yes\"", true)]
 	public void CloseAfterRunClosesAfterAnAllPassRun(string logType, int fail, string closeOnFail, bool closes)
 	{
-		string log = logType == "csshell" ? "printf 'a csshell log of at least one hundred and twenty characters, " +
-			"so that the backward search window fits in it\\r\\nPassed:2\\r\\nFailed:" + fail + "\\r\\n'" : Shell98(2, fail);
+		string log = logType == "csshell" ? "printf 'Passed:2\\r\\nFailed:" + fail + "\\r\\n'" : Shell98(2, fail);
 		var form = Start(Config("runall=\"yes\" closeAfterRun=\"yes\" " + closeOnFail,
 			Test("a", Shell98(1, 0) + " > a.log", "a.log", "shell98") + Test("b", log + " > b.log", "b.log", logType)));
 		Assert.True(Gui.Pump(() => Complete(form)));
@@ -197,7 +210,8 @@ public class TestShellTests
 	public void LogsAreReadByTheirType()
 	{
 		Folder(Config("", Test("a", "", "a.log", "shell98") + Test("b", "", "b.log", "shell98u") + Test("c", "", "c.log", "csshell") +
-			Test("d", "", "d.log", "plain") + Test("e", "", "e.log", "other") + Test("f", "", "f.log", "shell98") + Test("g", "", "g.log", "shell98")));
+			Test("d", "", "d.log", "plain") + Test("e", "", "e.log", "other") + Test("f", "", "f.log", "shell98") + Test("g", "", "g.log", "shell98") +
+			Test("h", "", "h.log", "csshell") + Test("i", "", "i.log", "shell98") + Test("j", "", "j.log", "csshell")));
 		File.WriteAllText("a.log", Shell98Log);
 		File.WriteAllText("b.log", Shell98Log.Replace("3", "7"), Encoding.Unicode);
 		File.WriteAllText("c.log", new string('x', 120) + "\r\nPassed:5\r\nFailed:0\r\n");
@@ -205,16 +219,22 @@ public class TestShellTests
 		File.WriteAllText("e.log", Shell98Log);
 		// Shorter than the search window.
 		File.WriteAllText("f.log", "Pass = 1\r\nFail = 0\r\n");
+		File.WriteAllText("h.log", "Passed:4\r\nFailed:0\r\n");
+		File.WriteAllText("i.log", "");
+		File.WriteAllText("j.log", "");
 		// The counts lie before the last window, so the window is moved back to them.
 		File.WriteAllText("g.log", Shell98Log.Replace("3", "8") + new string('x', 70) + "\r\n");
 		var form = Open();
 		var expected = new[] { "Test Results - Pass:3 Fail:1", "Test Results - Pass:7 Fail:1", "Test Results - Pass:5 Fail:0",
-			"d.log", "Invalid Results File: e.log", "Invalid Results File: f.log", "Test Results - Pass:8 Fail:1" };
-		var icons = new[] { 3, 3, 1, 1, 3, 3, 3 };
+			"d.log", "Invalid Results File: e.log", "Test Results - Pass:1 Fail:0", "Test Results - Pass:8 Fail:1",
+			"Test Results - Pass:4 Fail:0", "Invalid Results File: i.log", "Invalid Results File: j.log" };
+		var icons = new[] { 3, 3, 1, 1, 3, 1, 3, 1, 3, 3 };
 		for (int i = 0; i < expected.Length; i++)
 		{
 			Assert.Equal(expected[i], Row(form, i + 1).Text);
 			Assert.Equal(icons[i], Row(form, i + 1).ImageIndex);
+			// Each log is closed once it is read.
+			new FileStream(((char)('a' + i)) + ".log", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
 		}
 		form.Close();
 	}
@@ -225,7 +245,8 @@ public class TestShellTests
 		Folder(Config("shell98MaxSearchChars=\"1\" enableExceptions=\"yes\"",
 			Test("g", "", "g.log", "shell98") + Test("f", "", "f.log", "shell98")));
 		File.WriteAllText("g.log", Shell98Log + new string('x', 70) + "\r\n");
-		File.WriteAllText("f.log", "Pass = 1\r\nFail = 0\r\n");
+		// The counts end in LF, not CRLF.
+		File.WriteAllText("f.log", "Pass = 1\nFail = 0\n");
 		var form = Open();
 		Assert.Equal("Invalid Results File: g.log", Row(form, 1).Text);
 		Assert.StartsWith("There was an error reading file f.log", Assert.Single(dialogs));

@@ -35,16 +35,16 @@ namespace ResultView
 
 		public Form1()
 		{
+			//
+			// Required for Windows Form Designer support
+			//
+			InitializeComponent();
+
 			// 
 			// Parse the command line for the file directory and pattern to use.
 			//
 
 			ParseCommandLine();
-
-			//
-			// Required for Windows Form Designer support
-			//
-			InitializeComponent();
 
 			// Lay out the combo box on the toolbar
 			int mid = toolBarButtonFindNext.Rectangle.Height/2;
@@ -268,7 +268,7 @@ namespace ResultView
 
 				strFailPattern = "Fail";
 				strPassPattern = "Pass";
-				strSearchPattern = null;
+				strSearchPattern = "";
 				strLogFile = null;
 
 				//
@@ -296,14 +296,13 @@ namespace ResultView
 					}
 
 					strLogFile = args[1];
+					Text += " - " + strLogFile;
 				}
 
 				if (args.Length > 2) 
 					strPassPattern = args[2];
 				if (args.Length > 3)
 					strFailPattern = args[3];
-
-				Text += " - " + strLogFile;
 			}
 			catch(Exception exception)
 			{
@@ -318,9 +317,10 @@ namespace ResultView
 
 		private void LoadLogFile()
 		{
+            FileStream fs = null;
             try
             {
-                FileStream fs = new FileStream(strLogFile,
+                fs = new FileStream(strLogFile,
                     System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                 // An empty file leaves the text box unchanged.
                 if (fs.Length > 0)
@@ -361,6 +361,11 @@ namespace ResultView
             {
                 MessageBox.Show("There was an error reading file " + strLogFile + "\n" +
                     "\nException: " + exec.ToString(), "ResultView", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+            finally
+            {
+                if (fs != null)
+                    fs.Close();
             }
 		}
 
@@ -484,6 +489,7 @@ namespace ResultView
 		private void openFileDialog1_FileOk(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			strLogFile = openFileDialog1.FileName;
+			richTextBox1.Clear();
 			LoadLogFile();
 		}
 	}

@@ -374,9 +374,6 @@ namespace testshell
 
 		private void button1_Click(object sender, System.EventArgs e)
 		{
-			button1.Enabled = false;
-			button2.Enabled = true;
-
             checkedIndex = 0;
             // Starts only the first checked test. The remaining tests are chained from the exit
             // handlers through StartNextProcess.
@@ -384,6 +381,8 @@ namespace testshell
 			{
                 if (testInfoCollection[checkedListBox1.CheckedIndices[checkedIndex]].TestType == "Test")
 				{
+					button1.Enabled = false;
+					button2.Enabled = true;
                     this.StartProcess(checkedListBox1.CheckedIndices[checkedIndex]);
 					break;
 				}
@@ -397,9 +396,9 @@ namespace testshell
 			// through CheckedIndices wherever a row is addressed.
 			listView1.Items[checkedListBox1.CheckedIndices[checkedIndex]].Text = "Terminated by user.";
 			listView1.Items[checkedListBox1.CheckedIndices[checkedIndex]].ImageIndex = 3;
-			// The exit handler is detached before Kill. Otherwise the killed process would trigger
-			// the next step and then move on to the next test.
-			cmd.Exited -= new System.EventHandler(this.MyProcessExited);
+			// Exit events are turned off before Kill, whichever step is running. Otherwise the killed
+			// process would trigger the next step and then move on to the next test.
+			cmd.EnableRaisingEvents = false;
 			cmd.Kill();
 			cmd.Close();
 			button2.Enabled = false;
@@ -416,9 +415,9 @@ namespace testshell
 		{
 			if (File.Exists(options.strHelpDocName))
 			{
-				cmd = new Process();
-				cmd.StartInfo.FileName = options.strHelpDocName;
-				cmd.Start();
+				Process myProcess = new Process();
+				myProcess.StartInfo.FileName = options.strHelpDocName;
+				myProcess.Start();
 			}
 			else
 			{
@@ -473,6 +472,7 @@ namespace testshell
 					listView1.Items[index].Text = "Cannot run process: " + strCommand;
 				}
 				bAllTestsPassed = false;
+				StartNextProcess();
 			}
 		}
 
@@ -524,9 +524,10 @@ namespace testshell
 		public bool ResultsSearchShell98(ref string strPass, ref string strFail, int index, Encoding encoding)
 		{
 			bool retValue = false;
+			FileStream fs = null;
 			try
 			{
-				FileStream fs = new FileStream(testInfoCollection[index].LogFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+				fs = new FileStream(testInfoCollection[index].LogFile, FileMode.Open, FileAccess.Read, FileShare.Read);
 				if (fs.Length > 0)
 				{
 					String strText;
@@ -539,7 +540,7 @@ namespace testshell
 					int idxPass;
 					int idxFail = 0;
 					int idxEOL = 0;
-					seekOffset = -bytes.Length;
+					seekOffset = -(int)Math.Min(bytes.Length, fs.Length);
 					fs.Seek(seekOffset,System.IO.SeekOrigin.End);
 					int maxSearchBytes = options.maxShell98CharCount * CharBytes * 10;
 				
@@ -576,7 +577,6 @@ namespace testshell
 						if (bytesRead > maxSearchBytes)
 							break;
 					}
-					fs.Close();
 				}
 			}
 			catch(Exception e)
@@ -592,6 +592,11 @@ namespace testshell
 				}
 				bAllTestsPassed = false;
 			}
+			finally
+			{
+				if (fs != null)
+					fs.Close();
+			}
 			return retValue; 
 		}
 
@@ -603,10 +608,11 @@ namespace testshell
 		public bool ResultsSearchCSShell(ref string strPass, ref string strFail, int index, Encoding encoding)
 		{
 			bool retValue = false;
+			FileStream fs = null;
 
 			try
 			{
-				FileStream fs = new FileStream(testInfoCollection[index].LogFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+				fs = new FileStream(testInfoCollection[index].LogFile, FileMode.Open, FileAccess.Read, FileShare.Read);
 				if (fs.Length > 0)
 				{
 					String strText;
@@ -617,7 +623,7 @@ namespace testshell
 					int idxPass;
 					int idxFail = 0;
 					int idxEOL = 0;
-					seekOffset = -bytes.Length;
+					seekOffset = -(int)Math.Min(bytes.Length, fs.Length);
 					strPass = "0";
 					strFail = "0";
 					fs.Seek(seekOffset,System.IO.SeekOrigin.End);
@@ -650,7 +656,6 @@ namespace testshell
 						if (bytesRead > maxSearchBytes)
 							break;
 					}
-					fs.Close();
 				}
 			}
 			catch(Exception e)
@@ -665,6 +670,11 @@ namespace testshell
 					listView1.Items[index].Text = "Error reading file: " + testInfoCollection[index].LogFile;
 				}
 				bAllTestsPassed = false;
+			}
+			finally
+			{
+				if (fs != null)
+					fs.Close();
 			}
 			return retValue; 
 		}
@@ -779,7 +789,7 @@ namespace testshell
 			// and groups) are ignored.
 			if (testStatus == TestStatus.Complete || testStatus == TestStatus.Stopped)
 			{
-				if (listView1.Items[iSelected].Text != "")
+				if (listView1.Items[iSelected].Text != " ")
 				{
 					try 
 					{
@@ -790,12 +800,12 @@ namespace testshell
 						if ((fi.Length < (options.resultsViewMaxKB * 1024)) && File.Exists(".\\ResultView.exe"))
 						{
 							myProcess.StartInfo.FileName = ".\\ResultView.exe";
-							myProcess.StartInfo.Arguments = testInfoCollection[iSelected].LogFile + " \"PASS\" \"FAIL\"";
+							myProcess.StartInfo.Arguments = "\"" + testInfoCollection[iSelected].LogFile + "\" \"PASS\" \"FAIL\"";
 						}
 						else  // or view results file w/notepad
 						{
 							myProcess.StartInfo.FileName = "notepad.exe";
-							myProcess.StartInfo.Arguments = testInfoCollection[iSelected].LogFile;
+							myProcess.StartInfo.Arguments = "\"" + testInfoCollection[iSelected].LogFile + "\"";
 						}
 						myProcess.Start();
 					}
