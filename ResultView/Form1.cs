@@ -280,7 +280,7 @@ namespace ResultView
 				//
 				if (args.Length > 1)
 				{
-					switch (System.String.Intern(args[1]))
+					switch (args[1])
 					{
 						// A help argument only shows the usage text, so no log file is set and no
 						// file is loaded.
@@ -476,13 +476,12 @@ namespace ResultView
 			// Adds the typed text to the top of the history only if no item with exactly the same
 			// text is already listed.
 			if (!bFound)
-				comboBox1.Items.Insert(0, (string)comboBox1.Text);
+				comboBox1.Items.Insert(0, comboBox1.Text);
 		}
 
 		private void comboBox1_KeyUp(object sender, System.Windows.Forms.KeyEventArgs e)
 		{
-			// 13 is the Enter key.
-			if (e.KeyValue == 13)
+			if (e.KeyCode == Keys.Enter)
 				textSearch(strSearchPattern, true);
 		}
 
